@@ -1,0 +1,8 @@
+namespace ToolsF.Classes.WindowsSmartCard
+{
+    public enum SmartCardReaderChangeType
+    {
+        Attach,
+        Detach
+    }
+}

@@ -1,0 +1,8 @@
+namespace ToolsF.Classes.WindowsSmartCard
+{
+    public enum SmartCardReaderCodeSubscribeEventType
+    {
+        SmartCardConnect,
+        SmartCardDisconnect
+    }
+}
