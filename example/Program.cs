@@ -18,7 +18,7 @@ namespace ToolsF.Example
                     Console.WriteLine(new SmtpClient().SendMail(args[1], args[2], args[3], args[4], bool.Parse(args[5]), args[6], args[7]));
                     return 0;
                 }
-                if (args.Length <= 2 && args.Length > 0 && args[0] == "cards")
+                if ((args.Length == 1 || args.Length == 2) && args[0] == "cards")
                 {
                     Cards(args.Length == 2 ? args[1] : WindowsSmartCardReader.AllReadersName);
                     return 0;
