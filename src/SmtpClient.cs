@@ -41,6 +41,7 @@ namespace ToolsF.Classes
             string attachmentsPaths
         )
         {
+            List<Attachment> attList = new List<Attachment>();
             try
             {
 
@@ -49,7 +50,6 @@ namespace ToolsF.Classes
                 string[] bccArr = this.Split(bccEmails);
 
                 string[] attPaths = this.Split(attachmentsPaths);
-                List<Attachment> attList = new List<Attachment>();
                 foreach (string path in attPaths)
                 {
                     attList.Add(new Attachment(path));
@@ -134,10 +134,21 @@ namespace ToolsF.Classes
                 {
                     this.ThrowEx(ex, ThrowExIfNotWrite);
                 }
+                finally
+                {
+                    smtp.Dispose();
+                }
             }
             catch (Exception ex)
             {
                 this.ThrowEx(ex, ThrowExIfNotWrite);
+            }
+            finally
+            {
+                foreach (Attachment item in attList)
+                {
+                    item.Dispose();
+                }
             }
             return false;
         }

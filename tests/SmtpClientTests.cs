@@ -38,6 +38,7 @@ namespace ToolsF.Tests
             var sent = new Classes.SmtpClient().SendMail(subject, "<b>telo</b>", "a@example.com; b@example.com;", "c@example.com", true, "from@example.com", attachment);
 
             Assert.True(sent);
+            File.WriteAllText(attachment, "zmenená");
             var mail = ReceivedMail(marker);
             Assert.Contains("X-RcptTo: a@example.com, b@example.com, c@example.com", mail);
             Assert.DoesNotContain("c@example.com", mail.Substring(mail.IndexOf("To:")).Split('\n')[0]);
@@ -54,8 +55,10 @@ namespace ToolsF.Tests
         public void SendMail_EmptyFrom_IsLoggedOrThrownByThrowExIfNotWrite()
         {
             var client = new Classes.SmtpClient();
+            var attachment = Path.GetTempFileName();
 
-            Assert.False(client.SendMail("s", "b", "a@example.com", "", false, " ; ", ""));
+            Assert.False(client.SendMail("s", "b", "a@example.com", "", false, " ; ", attachment));
+            File.WriteAllText(attachment, "zmenená");
             lock (LogListener.Lines)
                 Assert.Contains(LogListener.Lines, x => x.Contains("Parameter FROM can not be empty."));
 
