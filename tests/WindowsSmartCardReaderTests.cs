@@ -93,6 +93,28 @@ namespace ToolsF.Tests
         }
 
         [Fact]
+        public void InstanceInitializedWhileAnEventIsRaised_OtherInstancesStillGetIt()
+        {
+            var raising = new ManualResetEventSlim();
+            reader.SmartCardReaderChange += (sender, e) => { raising.Set(); Thread.Sleep(1000); };
+            using (var other = new WindowsSmartCardReader())
+            using (var late = new WindowsSmartCardReader())
+            {
+                other.SmartCardReaderChange += (sender, e) => events.Add($"other {e.EventType} {e.ReaderName}");
+                Watch(WindowsSmartCardReader.AllReadersName);
+                other.Initialize();
+
+                Write("Plugged", "");
+                Assert.True(raising.Wait(5000));
+                late.Initialize();
+
+                Assert.Equal(".NET Attach Plugged", NextEvent());
+                Assert.Equal("COM 0 Plugged", NextEvent());
+                Assert.Equal("other Attach Plugged", NextEvent());
+            }
+        }
+
+        [Fact]
         public void DetachFromReader_StopsItsCardEvents()
         {
             Write("Detached", "");

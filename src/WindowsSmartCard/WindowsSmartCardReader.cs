@@ -174,33 +174,37 @@ namespace ToolsF.Classes.WindowsSmartCard
         {
             try
             {
-                AliveInstances.Remove(this);
-                Initialized = false;
+                Application.ApplicationExit -= new EventHandler(Application_ApplicationExit);
+                lock (LastSubscribedCodeLock)
+                {
+                    AliveInstances.Remove(this);
+                    Initialized = false;
 
-                if (AliveInstancesCount == 0)
-                {
-                    if (Threads != null)
-                        foreach (var item in Threads)
-                        {
-                            try
-                            {
-                                item.Abort();
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
-                    Threads = null;
-                    if (MainControlThread != null)
+                    if (AliveInstancesCount == 0)
                     {
-                        MainControlThread.Abort();
-                        MainControlThread = null;
+                        if (Threads != null)
+                            foreach (var item in Threads)
+                            {
+                                try
+                                {
+                                    item.Abort();
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            }
+                        Threads = null;
+                        if (MainControlThread != null)
+                        {
+                            MainControlThread.Abort();
+                            MainControlThread = null;
+                        }
+                        SmartCardReaders = null;
                     }
-                    SmartCardReaders = null;
-                }
-                else
-                {
-                    CheckSmartCardThreadsState();
+                    else
+                    {
+                        CheckSmartCardThreadsState();
+                    }
                 }
             }
             catch (Exception ex)
@@ -220,38 +224,41 @@ namespace ToolsF.Classes.WindowsSmartCard
             if (this.Initialized)
                 return;
 
-            if (AliveInstancesCount == 0)
+            lock (LastSubscribedCodeLock)
             {
-                var cardReader = new WindowsSmartCardWrapper();
-                IntPtr hContext = IntPtr.Zero;
-                try
+                if (AliveInstancesCount == 0)
                 {
-                    hContext = cardReader.EstablishContext();
-                    SmartCardReaders = cardReader.GetSmartCardReadersList(hContext);
-                }
-                catch (Exception ex)
-                {
-                    this.ThrowEx(ex);
-                }
-                finally
-                {
-                    cardReader.ReleaseContext(hContext);
-                }
-                AliveInstances.Add(this);
+                    var cardReader = new WindowsSmartCardWrapper();
+                    IntPtr hContext = IntPtr.Zero;
+                    try
+                    {
+                        hContext = cardReader.EstablishContext();
+                        SmartCardReaders = cardReader.GetSmartCardReadersList(hContext);
+                    }
+                    catch (Exception ex)
+                    {
+                        this.ThrowEx(ex);
+                    }
+                    finally
+                    {
+                        cardReader.ReleaseContext(hContext);
+                    }
+                    AliveInstances.Add(this);
 
-                Threads = new List<SmartCardControlThreadOptions>();
+                    Threads = new List<SmartCardControlThreadOptions>();
 
-                MainControlThread = new SmartCardControlThreadOptions()
+                    MainControlThread = new SmartCardControlThreadOptions()
+                    {
+                        ReaderName = "all pnp threads control",
+                    };
+                    MainControlThread.Thread = new System.Threading.Thread(SmartCardsControlThread);
+                    MainControlThread.Thread.Name = MainControlThread.ReaderName;
+                    MainControlThread.Thread.Start(MainControlThread);
+                }
+                else
                 {
-                    ReaderName = "all pnp threads control",
-                };
-                MainControlThread.Thread = new System.Threading.Thread(SmartCardsControlThread);
-                MainControlThread.Thread.Name = MainControlThread.ReaderName;
-                MainControlThread.Thread.Start(MainControlThread);
-            }
-            else
-            {
-                AliveInstances.Add(this);
+                    AliveInstances.Add(this);
+                }
             }
             this.Initialized = true;
         }
@@ -304,11 +311,14 @@ namespace ToolsF.Classes.WindowsSmartCard
             try
             {
                 this.CheckInitialize();
-                if (this.SubscribedReadersList.Contains(readerName))
-                    return;
-                this.SubscribedReadersList.Add(readerName);
+                lock (LastSubscribedCodeLock)
+                {
+                    if (this.SubscribedReadersList.Contains(readerName))
+                        return;
+                    this.SubscribedReadersList.Add(readerName);
 
-                CheckSmartCardThreadsState();
+                    CheckSmartCardThreadsState();
+                }
 
             }
             catch (Exception ex)
@@ -332,11 +342,14 @@ namespace ToolsF.Classes.WindowsSmartCard
             try
             {
                 this.CheckInitialize();
-                if (!this.SubscribedReadersList.Contains(readerName))
-                    return;
-                this.SubscribedReadersList.Remove(readerName);
+                lock (LastSubscribedCodeLock)
+                {
+                    if (!this.SubscribedReadersList.Contains(readerName))
+                        return;
+                    this.SubscribedReadersList.Remove(readerName);
 
-                CheckSmartCardThreadsState();
+                    CheckSmartCardThreadsState();
+                }
 
             }
             catch (Exception ex)
@@ -563,24 +576,27 @@ namespace ToolsF.Classes.WindowsSmartCard
                         }
 
 
-                        foreach (var reader in removedReaders)
+                        lock (LastSubscribedCodeLock)
                         {
-                            foreach (var instance in AliveInstances)
+                            foreach (var reader in removedReaders)
                             {
-                                var hasTheThread = false;
-                                instance.OnSmartCardReaderChange(new SmartCardReaderChangEventArgs() { EventType = SmartCardReaderChangeType.Attach, ReaderName = reader });
+                                foreach (var instance in AliveInstances)
+                                {
+                                    var hasTheThread = false;
+                                    instance.OnSmartCardReaderChange(new SmartCardReaderChangEventArgs() { EventType = SmartCardReaderChangeType.Attach, ReaderName = reader });
 
-                                foreach (var thread in (from x in Threads where x.ReaderName == reader select x))
-                                {
-                                    hasTheThread = true;
-                                    thread.Resume();
+                                    foreach (var thread in (from x in Threads where x.ReaderName == reader select x))
+                                    {
+                                        hasTheThread = true;
+                                        thread.Resume();
+                                    }
+                                    if (!hasTheThread)
+                                    {
+                                        CheckSmartCardThreadsState();
+                                    }
                                 }
-                                if (!hasTheThread)
-                                {
-                                    CheckSmartCardThreadsState();
-                                }
+
                             }
-
                         }
                     }
 
@@ -807,7 +823,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                         string sReaderName = GlobalToolsF.TrimOrDefault(readers.Substring(0, index));
                         if (!string.IsNullOrEmpty(sReaderName))
                             readersList.Add(sReaderName);
-                        len -= sReaderName.Length + 1;
+                        len -= index + 1;
                         readers = readers.Substring(index + 1, len);
                     }
                 }
@@ -993,11 +1009,11 @@ namespace ToolsF.Classes.WindowsSmartCard
                                                     Int64 vald = (val);
                                                     if (startBitB > 0)
                                                         vald = (vald >> startBitB);
-                                                    vald = vald % ((int)Math.Pow(2, lenB));
+                                                    vald = vald % ((Int64)Math.Pow(2, lenB));
                                                     result = string.Format("{0:X}", vald);
 
                                                     Int64 valf = (val >> startBit);
-                                                    valf = valf % ((int)Math.Pow(2, len));
+                                                    valf = valf % ((Int64)Math.Pow(2, len));
                                                     var valfhex = string.Format("{0:X}", valf);
                                                 }
                                             }
