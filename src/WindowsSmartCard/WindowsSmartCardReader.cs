@@ -767,7 +767,7 @@ namespace ToolsF.Classes.WindowsSmartCard
             internal IntPtr EstablishContext()
             {
                 IntPtr hContext = IntPtr.Zero;
-                var returnCode = SCardEstablishContext(2, IntPtr.Zero, IntPtr.Zero, out hContext);
+                var returnCode = SCardEstablishContext(SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out hContext);
 
 
                 if (returnCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
@@ -790,9 +790,9 @@ namespace ToolsF.Classes.WindowsSmartCard
                 List<string> readersList = new List<string>();
                 uint pcchReaders = 0;
                 var returnCode = SCardListReaders(hContext, null, null, ref pcchReaders);
-                if ((uint)returnCode == 2148532270)// SCARD_E_NO_READERS_AVAILABLE
+                if (returnCode == (uint)SCardFunctionReturnCodes.SCARD_E_NO_READERS_AVAILABLE)
                     return readersList;
-                if ((uint)returnCode == 2148532247)// SCARD_E_READER_UNAVAILABLE
+                if (returnCode == (uint)SCardFunctionReturnCodes.SCARD_E_READER_UNAVAILABLE)
                     return readersList;
                 if (returnCode != (uint)SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -801,9 +801,9 @@ namespace ToolsF.Classes.WindowsSmartCard
 
                 byte[] mszReaders = new byte[pcchReaders];
                 returnCode = SCardListReaders(hContext, null, mszReaders, ref pcchReaders);
-                if ((uint)returnCode == 2148532270)// SCARD_E_NO_READERS_AVAILABLE
+                if (returnCode == (uint)SCardFunctionReturnCodes.SCARD_E_NO_READERS_AVAILABLE)
                     return readersList;
-                if ((uint)returnCode == 2148532247)// SCARD_E_READER_UNAVAILABLE
+                if (returnCode == (uint)SCardFunctionReturnCodes.SCARD_E_READER_UNAVAILABLE)
                     return readersList;
                 if (returnCode != (uint)SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -1064,7 +1064,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                 IntPtr cb_Attr_Len = new IntPtr(pbAttr.Length);
                 int result = WindowsSmartCardWrapper.SCardGetAttrib(phCard, SCARD_ATTR_ATR_STRING, pbAttr, ref cb_Attr_Len);
 
-                if ((uint)result != 0)
+                if (result != 0)
                 {
                     throw new Exception(string.Format("Nepodarilo sa prečítať kód karty ({0}).", (SCardFunctionReturnCodes)result));
                 }
@@ -1085,7 +1085,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                 ReaderState[0].dwEventState = 0;
                 returnCode = SCardGetStatusChange(hContext, waitTimeout, ReaderState, 1);
                 currentState = ReaderState[0].dwEventState;
-                if ((uint)returnCode == 0 && ReaderState[0].cbAtr > 0 && ReaderState[0].rgbAtr!= null)
+                if (returnCode == SCardFunctionReturnCodes.SCARD_S_SUCCESS && ReaderState[0].cbAtr > 0 && ReaderState[0].rgbAtr!= null)
                 {
                     byte[] newAteData = new byte[ReaderState[0].cbAtr];
                     Array.Copy(ReaderState[0].rgbAtr, newAteData, ReaderState[0].cbAtr);
@@ -1112,7 +1112,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                 var returnCode = SCardConnect(hContext, readerName, 2, 3, ref phCard, ref activeProto);
                 if (returnCode != 0)
                 {
-                    if ((uint)returnCode != 2148532240)// SCARD_E_NOT_READY
+                    if (returnCode != (uint)SCardFunctionReturnCodes.SCARD_E_NOT_READY)
                     {
                         if (phCard != IntPtr.Zero)
                             DisconnectFromCard(phCard);
