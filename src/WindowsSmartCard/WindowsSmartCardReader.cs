@@ -547,7 +547,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                         }
                         List<string> newReadersList = cardReader.GetSmartCardReadersList(hContext);
                         var oldReadersList = SmartCardReaders;
-                        var removedReaders = (from x in newReadersList where !oldReadersList.Contains(x) select x).ToList();
+                        var attachedReaders = (from x in newReadersList where !oldReadersList.Contains(x) select x).ToList();
                         var detachedReaders = (from x in oldReadersList where !newReadersList.Contains(x) select x).ToList();
 
                         SmartCardReaders = newReadersList;
@@ -578,7 +578,7 @@ namespace ToolsF.Classes.WindowsSmartCard
 
                         lock (LastSubscribedCodeLock)
                         {
-                            foreach (var reader in removedReaders)
+                            foreach (var reader in attachedReaders)
                             {
                                 foreach (var instance in AliveInstances)
                                 {
@@ -778,11 +778,11 @@ namespace ToolsF.Classes.WindowsSmartCard
             }
             internal void ReleaseContext(IntPtr hContext)
             {
-                var i = SCardReleaseContext(hContext);
+                SCardReleaseContext(hContext);
             }
             internal void DisconnectContext(IntPtr hContext)
             {
-                var returnCode = SCardReleaseContext(hContext);
+                SCardReleaseContext(hContext);
             }
             internal List<string> GetSmartCardReadersList(IntPtr hContext)
             {
@@ -1087,9 +1087,9 @@ namespace ToolsF.Classes.WindowsSmartCard
                 currentState = ReaderState[0].dwEventState;
                 if (returnCode == SCardFunctionReturnCodes.SCARD_S_SUCCESS && ReaderState[0].cbAtr > 0 && ReaderState[0].rgbAtr!= null)
                 {
-                    byte[] newAteData = new byte[ReaderState[0].cbAtr];
-                    Array.Copy(ReaderState[0].rgbAtr, newAteData, ReaderState[0].cbAtr);
-                    return GetCardCodeFromATR(newAteData);
+                    byte[] atrData = new byte[ReaderState[0].cbAtr];
+                    Array.Copy(ReaderState[0].rgbAtr, atrData, ReaderState[0].cbAtr);
+                    return GetCardCodeFromATR(atrData);
                 }
                 return null;
             }
@@ -1127,7 +1127,7 @@ namespace ToolsF.Classes.WindowsSmartCard
             }
             internal void DisconnectFromCard(IntPtr phCard)
             {
-                int result = SCardDisconnect(phCard, 0);
+                SCardDisconnect(phCard, 0);
             }
             #endregion
 
