@@ -879,7 +879,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 7)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {7}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 7.";
                                         }
                                         else
                                         {
@@ -892,7 +892,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 8)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {8}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 8.";
                                         }
                                         else
                                         {
@@ -904,7 +904,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 9)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {9}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 9.";
                                         }
                                         else
                                         {
@@ -915,7 +915,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 9)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {9}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 9.";
                                         }
                                         else
                                         {
@@ -928,7 +928,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 7)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {7}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 7.";
                                         }
                                         else
                                         {
@@ -939,7 +939,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 9)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {9}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 9.";
                                         }
                                         else
                                         {
@@ -951,7 +951,7 @@ namespace ToolsF.Classes.WindowsSmartCard
                                         if (atrData.Length != 8)
                                         {
 
-                                            errorMsg = $"Kód snímača nemá správny počet bytov {8}.";
+                                            errorMsg = "Kód snímača nemá správny počet bytov 8.";
                                         }
                                         else
                                         {
